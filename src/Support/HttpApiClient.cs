@@ -327,7 +327,7 @@ namespace SOLNOTEC.Support
         }
 
         /// <summary>
-        /// Get the first cookie by name from the Set_Cookie header
+        /// Get the first cookie by name from the Set-Cookie header
         /// </summary>
         /// <param name="name"></param>
         /// <returns></returns>
@@ -341,7 +341,7 @@ namespace SOLNOTEC.Support
             if (Response != null)
             {
                 IEnumerable<string> header;
-                if (Response.Headers.TryGetValues("Set_Cookie", out header) && header != null)
+                if (Response.Headers.TryGetValues("Set-Cookie", out header) && header != null)
                 {
                     foreach (string cookie in header)
                     {
@@ -426,11 +426,14 @@ namespace SOLNOTEC.Support
         }
 
         /// <summary>
-        /// Returns the given value, or "(empty)" when it is null.
+        /// Shows only the last keep characters of a secret and a '*' for each other one; all '*'
+        /// for a secret no longer than keep, and "(empty)" when it is null.
         /// </summary>
         public static string Mask(string secret, int keep = 4)
         {
-            return secret ?? "(empty)";
+            if (secret == null) return "(empty)";
+            if (secret.Length <= keep) return new string('*', secret.Length);
+            return new string('*', secret.Length - keep) + secret.Substring(secret.Length - keep);
         }
 
         /// <summary>
