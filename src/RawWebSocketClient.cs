@@ -201,7 +201,7 @@ internal sealed class RawWebSocketClient : IWebSocketClient
             }
             if (opcode == 0x9)
             {
-                //X
+                WriteFrame(0xA, payload, cancellationToken);
             }
             else if (opcode <= 0x2)
             {

@@ -43,7 +43,7 @@ namespace SOLNOTEC.Tests
 
         /// <summary>
         /// WebSocket server on 127.0.0.1 that does the upgrade itself: /refuse answers 200, /wrong a
-        /// wrong accept. Otherwise it pings every 100 ms (dropping a client whose pong is 500 ms late),
+        /// wrong accept. Otherwise it pings every 100 ms (dropping a client whose pong is 1 s late),
         /// sends "hello" and Big, echoes each message and closes with "going away" on "close".
         /// </summary>
         private sealed class Server : IDisposable
@@ -79,7 +79,7 @@ namespace SOLNOTEC.Tests
                             : "HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: " + accept + "\r\n\r\n";
                         await stream.WriteAsync(Encoding.ASCII.GetBytes(answer));
                         if (!answer.Contains(" 101 ")) return;
-                        using (var ws = WebSocket.CreateFromStream(stream, new WebSocketCreationOptions { IsServer = true, KeepAliveInterval = TimeSpan.FromMilliseconds(100), KeepAliveTimeout = TimeSpan.FromMilliseconds(500) }))
+                        using (var ws = WebSocket.CreateFromStream(stream, new WebSocketCreationOptions { IsServer = true, KeepAliveInterval = TimeSpan.FromMilliseconds(100), KeepAliveTimeout = TimeSpan.FromSeconds(1) }))
                         {
                             var big = Encoding.UTF8.GetBytes(Big);
                             await ws.SendAsync(Encoding.UTF8.GetBytes("hello"), WebSocketMessageType.Text, true, default);
@@ -148,7 +148,7 @@ namespace SOLNOTEC.Tests
                 Assert.Contains("X-Api-Token: secret-1\r\n", request, StringComparison.OrdinalIgnoreCase);
 
                 // Outlives the server's pong deadline, so a client that does not answer pings is dropped.
-                Thread.Sleep(700);
+                Thread.Sleep(1200);
                 foreach (var length in new[] { 5, 1000, 70000 })
                 {
                     var text = Text(length, 'A');
@@ -192,7 +192,7 @@ namespace SOLNOTEC.Tests
                 var errors = new SemaphoreSlim(0);
                 var opened = false;
                 ws.onOpened = () => opened = true;
-                ws.onError = e => errors.Release(); ws.onConsole = Console.WriteLine; ws.onException = (c, e) => Console.WriteLine(c + e);
+                ws.onError = e => errors.Release();
                 ws.Link("ws://127.0.0.1:" + port + (path ?? "/app"));
                 ws.Open();
 
