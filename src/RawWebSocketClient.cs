@@ -12,7 +12,7 @@ using System.Threading;
 /// <summary>
 /// The project's own RFC 6455 client over a TcpClient, with an SslStream for wss.
 /// 
-/// • Frames out are masked; frames in are unmasked, continuation frames are joined until FIN.
+/// • Frames out are masked; frames in must not be; continuation frames are joined until FIN.
 /// • Pings are answered with pongs; a close is answered with a close and ends Receive.
 /// </summary>
 internal sealed class RawWebSocketClient : IWebSocketClient

@@ -3,8 +3,9 @@
 # cloud (www.belratia-iot.com) and push host (ws-CLUSTER.pusher.com) resolve to 127.0.0.1 and the
 # built stand-in (BelratiaCloud.dll) serves them on 127.0.0.1:443 under a throwaway CA.
 # Needs root, unshare, mount, ip and openssl. Does not build: run `dotnet build stubs/BelratiaCloud` first.
-# COMMAND gets SSL_CERT_FILE (the CA, trusted by .NET and python), CURL_CA_BUNDLE and BELRATIA_CA (the same path)
-# and BELRATIA_LOG (the stand-in's output). Exits with COMMAND's status.
+# COMMAND gets SSL_CERT_FILE (the CA, trusted by .NET and python), CURL_CA_BUNDLE and BELRATIA_CA (the same path),
+# BELRATIA_LOG (the stand-in's output), and BELRATIA_CERT and BELRATIA_KEY (the server's certificate, which also
+# names ws-test.pusher.com at 127.0.0.2, for tests that serve their own push service). Exits with COMMAND's status.
 set -euo pipefail
 here=$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)
 
@@ -27,7 +28,7 @@ subjectKeyIdentifier = hash
 basicConstraints = CA:FALSE
 keyUsage = critical, digitalSignature, keyEncipherment
 extendedKeyUsage = serverAuth
-subjectAltName = DNS:www.belratia-iot.com, DNS:ws-$cluster.pusher.com, DNS:localhost, IP:127.0.0.1
+subjectAltName = DNS:www.belratia-iot.com, DNS:ws-$cluster.pusher.com, DNS:ws-test.pusher.com, DNS:localhost, IP:127.0.0.1
 EOF
     {
         openssl req -x509 -newkey rsa:2048 -nodes -days 2 -subj "/CN=BelratiaCloud test CA" \
@@ -46,11 +47,12 @@ fi
 # Inner part, inside the new network and mount namespaces.
 tmp=$_BELRATIA_INNER
 ip link set lo up
-{ grep -i 'localhost' /etc/hosts || echo "127.0.0.1 localhost"; echo "127.0.0.1 $_BELRATIA_HOSTS"; } > "$tmp/hosts"
+{ grep -i 'localhost' /etc/hosts || echo "127.0.0.1 localhost"; echo "127.0.0.1 $_BELRATIA_HOSTS"; echo "127.0.0.2 ws-test.pusher.com"; } > "$tmp/hosts"
 mount --bind "$tmp/hosts" /etc/hosts
 
 export SSL_CERT_FILE="$tmp/ca.crt" CURL_CA_BUNDLE="$tmp/ca.crt" BELRATIA_CA="$tmp/ca.crt" BELRATIA_LOG="$tmp/cloud.log"
-BELRATIA_CERT="$tmp/server.crt" BELRATIA_KEY="$tmp/server.key" dotnet "$_BELRATIA_DLL" >"$BELRATIA_LOG" 2>&1 </dev/null &
+export BELRATIA_CERT="$tmp/server.crt" BELRATIA_KEY="$tmp/server.key"
+dotnet "$_BELRATIA_DLL" >"$BELRATIA_LOG" 2>&1 </dev/null &
 cloud=$!
 trap 'kill $cloud 2>/dev/null; wait $cloud 2>/dev/null || true' EXIT
 for _ in $(seq 60); do

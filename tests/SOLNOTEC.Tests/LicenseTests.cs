@@ -15,7 +15,7 @@ namespace SOLNOTEC.Tests
     [CollectionDefinition("LicenseRoot", DisableParallelization = true)]
     public class LicenseRootCollection { }
 
-    internal static class Wait
+    internal static class LicenseWait
     {
         public static bool Until(Func<bool> condition, int milliseconds = 5000)
         {
@@ -75,7 +75,7 @@ namespace SOLNOTEC.Tests
                 license.Changed(WrongKey);
                 Assert.True(license.isLicensed, "a wrong key does not end the grace time");
                 Assert.True(File.Exists(Path2("libflags", WrongKey + "~" + Sku)));
-                Assert.True(Wait.Until(() => Entries().SequenceEqual(new[] { WrongKey + "~" + Sku })),
+                Assert.True(LicenseWait.Until(() => Entries().SequenceEqual(new[] { WrongKey + "~" + Sku })),
                     "one entry file per instance: " + string.Join(",", Entries()));
 
                 Assert.True(expired.Wait(10000), "onLicensed when the grace time ends");
@@ -104,7 +104,7 @@ namespace SOLNOTEC.Tests
             license.onDebugging = () => { Interlocked.Increment(ref debugEvents); debugging.Set(); };
             try
             {
-                Assert.True(Wait.Until(() => !license.isLicensed), "grace 0 has already expired");
+                Assert.True(LicenseWait.Until(() => !license.isLicensed), "grace 0 has already expired");
                 Assert.False(license.isDebugging);
                 Assert.False(license.isTesting);
 
@@ -118,9 +118,9 @@ namespace SOLNOTEC.Tests
                 Assert.False(license.isLicensed);
 
                 File.WriteAllText(Path2("libflags", Sku + ".txt"), string.Empty);
-                Assert.True(Wait.Until(() => license.isTesting), "<SKU>.txt turns testing on");
+                Assert.True(LicenseWait.Until(() => license.isTesting), "<SKU>.txt turns testing on");
                 File.Delete(Path2("libflags", Sku + ".txt"));
-                Assert.True(Wait.Until(() => !license.isTesting), "and off again when removed");
+                Assert.True(LicenseWait.Until(() => !license.isTesting), "and off again when removed");
             }
             finally
             {
@@ -144,8 +144,8 @@ namespace SOLNOTEC.Tests
                 Interlocked.Increment(ref repeats);
             }, 20, true, true);
 
-            Assert.True(Wait.Until(() => Volatile.Read(ref now) == 1, 1000), "0 or less fires at once");
-            Assert.True(Wait.Until(() => Volatile.Read(ref repeats) >= 3), "repeat fires again and again");
+            Assert.True(LicenseWait.Until(() => Volatile.Read(ref now) == 1, 1000), "0 or less fires at once");
+            Assert.True(LicenseWait.Until(() => Volatile.Read(ref repeats) >= 3), "repeat fires again and again");
             repeat.Dispose();
             Volatile.Write(ref disposed, 1);
             int atDispose = Volatile.Read(ref repeats);
@@ -179,7 +179,7 @@ namespace SOLNOTEC.Tests
 
             Assert.True(stopped.Wait(2000), "a callback disposes its own timer without deadlock");
             Assert.Same(self, handed);
-            Assert.True(Wait.Until(() => Volatile.Read(ref throws) >= 2), "the next tick still comes");
+            Assert.True(LicenseWait.Until(() => Volatile.Read(ref throws) >= 2), "the next tick still comes");
             thrower.Dispose();
             Thread.Sleep(60);
             Assert.Equal(1, Volatile.Read(ref selfCalls));

@@ -2,6 +2,17 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.WebSockets;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.Devices;
 using Xunit;
@@ -157,6 +168,93 @@ namespace SOLNOTEC.Tests
 
             Assert.False(shower.HandleMessage("OUT", "{\"type\":"));
             Assert.Single(exceptions);
+        }
+
+        /// <summary>
+        /// Serves its own push service at ws-test.pusher.com (127.0.0.2, named by offline.sh): the
+        /// first subscription is refused, the second one succeeds and is followed by two events and
+        /// a ping.
+        /// </summary>
+        [Fact]
+        public void PusherReconnectsAfterASubscriptionErrorAndAnswersAPing()
+        {
+            var certificate = X509Certificate2.CreateFromPemFile(Environment.GetEnvironmentVariable("BELRATIA_CERT"), Environment.GetEnvironmentVariable("BELRATIA_KEY"));
+            var builder = WebApplication.CreateSlimBuilder();
+            builder.Logging.ClearProviders();
+            builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Parse("127.0.0.2"), 443, o => o.UseHttps(certificate)));
+            int connections = 0;
+            var received = new BlockingCollection<string>();
+            using (var app = builder.Build())
+            {
+                app.UseWebSockets();
+                app.Map("/app/key", async (HttpContext context) =>
+                {
+                    using (var ws = await context.WebSockets.AcceptWebSocketAsync())
+                    {
+                        bool first = Interlocked.Increment(ref connections) == 1;
+                        await send(ws, "{\"event\":\"pusher:connection_established\",\"data\":\"{\\\"socket_id\\\":\\\"1.2\\\"}\"}");
+                        received.Add(await receive(ws));
+                        if (first)
+                        {
+                            await send(ws, "{\"event\":\"pusher:subscription_error\",\"data\":\"{}\"}");
+                        }
+                        else
+                        {
+                            await send(ws, "{\"event\":\"pusher:subscription_succeeded\",\"channel\":\"private-encrypted-shower-1\",\"data\":\"{}\"}");
+                            await send(ws, "{\"event\":\"belratia.out\",\"channel\":\"private-encrypted-other\",\"data\":\"other\"}");
+                            await send(ws, "{\"event\":\"belratia.out\",\"channel\":\"private-encrypted-shower-1\",\"data\":\"mine\"}");
+                            await send(ws, "{\"event\":\"pusher:ping\",\"data\":\"{}\"}");
+                        }
+                        for (string next = await receive(ws); next != null; next = await receive(ws))
+                        {
+                            received.Add(next);
+                        }
+                    }
+                });
+                app.Start();
+
+                int authorizations = 0;
+                var subscribed = new ManualResetEventSlim();
+                var events = new BlockingCollection<string>();
+                using (var pusher = new MineTroPusher("test", "key", "shower-1"))
+                {
+                    pusher.onAuthorize = (channel, socketID) => { Interlocked.Increment(ref authorizations); return "key:" + socketID + ":" + channel; };
+                    pusher.onConnected = (connected) => { if (connected) subscribed.Set(); };
+                    pusher.onEvent = (evt, text) => events.Add(evt + " " + text);
+                    pusher.Start();
+
+                    Assert.True(subscribed.Wait(TimeSpan.FromSeconds(20)));
+                    Assert.Equal(2, connections);
+                    Assert.Equal(2, authorizations);
+                    Assert.Contains("\"auth\":\"key:1.2:private-encrypted-shower-1\"", next(received));
+                    Assert.Contains("pusher:subscribe", next(received));
+                    Assert.Contains("pusher:pong", next(received));
+                    Assert.Equal("belratia.out mine", next(events));
+                    Assert.Equal(0, events.Count);
+                }
+            }
+        }
+
+        private static Task send(WebSocket ws, string text)
+        {
+            return ws.SendAsync(Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text, true, CancellationToken.None);
+        }
+
+        /// <summary>
+        /// The next text message, or null once the peer closes.
+        /// </summary>
+        private static async Task<string> receive(WebSocket ws)
+        {
+            var buffer = new byte[8192];
+            var text = new StringBuilder();
+            WebSocketReceiveResult result;
+            do
+            {
+                result = await ws.ReceiveAsync(buffer, CancellationToken.None);
+                if (result.MessageType == WebSocketMessageType.Close) { return null; }
+                text.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+            } while (!result.EndOfMessage);
+            return text.ToString();
         }
     }
 }
