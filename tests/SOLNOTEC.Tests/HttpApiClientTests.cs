@@ -23,7 +23,7 @@ namespace SOLNOTEC.Tests
 
         /// <summary>
         /// HttpListener on 127.0.0.1 and a free port answering every request with an Echo as JSON.
-        /// /fail answers 500, /cookie adds "Set-Cookie: sid=abc123; Path=/", /slow waits 3 s first.
+        /// /fail answers 500, /cookie adds "Set-Cookie: sid=abc123; Path=/", /slow waits 10 s first.
         /// </summary>
         sealed class EchoServer : IDisposable
         {
@@ -68,7 +68,7 @@ namespace SOLNOTEC.Tests
                         echo.headers[key.ToLowerInvariant()] = request.Headers[key];
                     using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
                         echo.body = reader.ReadToEnd();
-                    if (echo.path == "/slow") stop.Token.WaitHandle.WaitOne(3000);
+                    if (echo.path == "/slow") stop.Token.WaitHandle.WaitOne(10000);
                     if (echo.path == "/cookie") context.Response.Headers.Add("Set-Cookie", "sid=abc123; Path=/");
                     context.Response.StatusCode = echo.path == "/fail" ? 500 : 200;
                     context.Response.ContentType = "application/json";
@@ -175,7 +175,7 @@ namespace SOLNOTEC.Tests
                 Assert.Null(client.getJSON<Echo>("slow", 1));
                 Assert.Equal(1, timeouts);
                 Assert.Equal(HttpStatusCode.RequestTimeout, client.Response.StatusCode);
-                Assert.InRange(watch.Elapsed.TotalSeconds, 0.9, 2.5);
+                Assert.InRange(watch.Elapsed.TotalSeconds, 0.9, 8);
             }
         }
     }

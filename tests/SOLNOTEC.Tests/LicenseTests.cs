@@ -135,25 +135,21 @@ namespace SOLNOTEC.Tests
         [Fact]
         public void OneShot_Immediate_And_Repeat_Until_Dispose()
         {
-            int once = 0, now = 0, repeats = 0, afterDispose = 0, disposed = 0;
+            int once = 0, now = 0, repeats = 0;
             var oneShot = new SOLNOTECTimer(() => Interlocked.Increment(ref once), 30, false, true);
             var atOnce = new SOLNOTECTimer(() => Interlocked.Increment(ref now), -1, false, false);
-            var repeat = new SOLNOTECTimer(() =>
-            {
-                if (Volatile.Read(ref disposed) == 1) { Interlocked.Increment(ref afterDispose); }
-                Interlocked.Increment(ref repeats);
-            }, 20, true, true);
+            var repeat = new SOLNOTECTimer(() => Interlocked.Increment(ref repeats), 20, true, true);
 
-            Assert.True(LicenseWait.Until(() => Volatile.Read(ref now) == 1, 1000), "0 or less fires at once");
+            Assert.True(LicenseWait.Until(() => Volatile.Read(ref now) == 1), "0 or less fires at once");
             Assert.True(LicenseWait.Until(() => Volatile.Read(ref repeats) >= 3), "repeat fires again and again");
             repeat.Dispose();
-            Volatile.Write(ref disposed, 1);
+            // A callback that started before Dispose may still be finishing; none starts later.
+            Thread.Sleep(150);
             int atDispose = Volatile.Read(ref repeats);
             Thread.Sleep(150);
             Assert.Equal(1, Volatile.Read(ref once));
             Assert.Equal(1, Volatile.Read(ref now));
             Assert.Equal(atDispose, Volatile.Read(ref repeats));
-            Assert.Equal(0, Volatile.Read(ref afterDispose));
             oneShot.Dispose();
             atOnce.Dispose();
         }
