@@ -61,7 +61,7 @@ namespace SOLNOTEC.Tests
             .Select(Path.GetFileName).Where(n => n.Contains("~" + Sku)).ToArray();
 
         [Fact]
-        public void Grace_Then_WrongKey_Stays_Unlicensed_And_Dispose_Removes_Entry()
+        public void GraceThenWrongKeyStaysUnlicensedAndDisposeRemovesEntry()
         {
             int licensedEvents = 0, disposeEvents = 0;
             var expired = new ManualResetEventSlim();
@@ -96,7 +96,7 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void No_Grace_Debug_Flag_At_Next_Evaluate_And_Testing_Flag_Watched()
+        public void NoGraceDebugFlagAtNextEvaluateAndTestingFlagWatched()
         {
             int debugEvents = 0;
             var debugging = new ManualResetEventSlim();
@@ -133,7 +133,7 @@ namespace SOLNOTEC.Tests
     public class SOLNOTECTimerTests
     {
         [Fact]
-        public void OneShot_Immediate_And_Repeat_Until_Dispose()
+        public void OneShotImmediateAndRepeatUntilDispose()
         {
             int once = 0, now = 0, repeats = 0;
             var oneShot = new SOLNOTECTimer(() => Interlocked.Increment(ref once), 30, false, true);
@@ -155,7 +155,7 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void Callback_Gets_Timer_May_Dispose_It_And_May_Throw()
+        public void CallbackGetsTimerMayDisposeItAndMayThrow()
         {
             object handed = null;
             int selfCalls = 0, throws = 0;
@@ -185,7 +185,7 @@ namespace SOLNOTEC.Tests
     public class SOLNOTECLicenseFilesTests
     {
         [Fact]
-        public void EntryName_Parse_And_Field_Filters()
+        public void EntryNameParseAndFieldFilters()
         {
             Assert.Equal("AB-12EF~Sku", SOLNOTECLicenseFiles.entryName("Sku", " ab-12ef "));
             Assert.Equal("AB~Sku~id7", SOLNOTECLicenseFiles.entryName("Sku", "ab", "id 7!"));
