@@ -212,7 +212,7 @@ namespace SOLNOTEC.License
                     using (var reader = new StreamReader(stream))
                     {
                         var text = reader.ReadToEnd();
-                        var match = Regex.Match(text, @"^Version\s*=\s*([0-9.]+)");
+                        var match = Regex.Match(text, @"^Version\s*=\s*([0-9.]+)", RegexOptions.Multiline);
                         if (match.Success)
                             return match.Groups[1].Value;
                     }

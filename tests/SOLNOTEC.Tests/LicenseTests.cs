@@ -31,7 +31,8 @@ namespace SOLNOTEC.Tests
 
     /// <summary>
     /// J9 run as a program runs it: the test assembly is the driver, a fresh temp folder the
-    /// processor's root. Only wrong keys are ever entered.
+    /// processor's root. Only wrong keys are ever entered. The driver text SOLNOTEC.Tests.txt holds
+    /// "Version = 3.1" on its second line, so each entry name ends in that version.
     /// </summary>
     [Collection("LicenseRoot")]
     public class LicenseKeyTests : IDisposable
@@ -39,6 +40,7 @@ namespace SOLNOTEC.Tests
         private static readonly Assembly Driver = typeof(LicenseKeyTests).Assembly;
         private static readonly string Sku = Driver.GetName().Name;
         private const string WrongKey = "1234-ABCD";
+        private static readonly string WrongEntry = WrongKey + "~" + Sku + "~~3.1";
 
         private readonly string _root = Path.Combine(Path.GetTempPath(), "solnotec-lic-" + Guid.NewGuid().ToString("N"));
         private readonly string _oldRoot = Environment.GetEnvironmentVariable("CRESTRON_ROOT");
@@ -74,8 +76,8 @@ namespace SOLNOTEC.Tests
 
                 license.Changed(WrongKey);
                 Assert.True(license.isLicensed, "a wrong key does not end the grace time");
-                Assert.True(File.Exists(Path2("libflags", WrongKey + "~" + Sku)));
-                Assert.True(LicenseWait.Until(() => Entries().SequenceEqual(new[] { WrongKey + "~" + Sku })),
+                Assert.True(File.Exists(Path2("libflags", WrongEntry)), "entry name ends in the driver version");
+                Assert.True(LicenseWait.Until(() => Entries().SequenceEqual(new[] { WrongEntry })),
                     "one entry file per instance: " + string.Join(",", Entries()));
 
                 Assert.True(expired.Wait(10000), "onLicensed when the grace time ends");
@@ -84,7 +86,7 @@ namespace SOLNOTEC.Tests
                 license.Changed(WrongKey.ToLower());
                 Assert.False(license.isLicensed);
                 Assert.Equal(1, Volatile.Read(ref licensedEvents));
-                Assert.True(File.Exists(Path2("libflags", WrongKey + "~" + Sku)));
+                Assert.True(File.Exists(Path2("libflags", WrongEntry)));
             }
             finally
             {
