@@ -173,7 +173,7 @@ namespace SOLNOTEC.Support
                 AddAcceptHeader(string.IsNullOrEmpty(mediaType) ? "application/json" : mediaType);
 
                 ServicePointManager.Expect100Continue = false;
-                ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12 | System.Net.SecurityProtocolType.Tls13;
                 ServicePointManager.ServerCertificateValidationCallback = LegacySslValidation;
                 return true;
             }

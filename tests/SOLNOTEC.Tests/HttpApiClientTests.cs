@@ -93,6 +93,9 @@ namespace SOLNOTEC.Tests
             using (var client = new HttpApiClient())
             {
                 Assert.True(client.Link(server.Url));
+#pragma warning disable SYSLIB0014, SYSLIB0039
+                Assert.Equal((SecurityProtocolType)0, ServicePointManager.SecurityProtocol & (SecurityProtocolType.Tls | SecurityProtocolType.Tls11));
+#pragma warning restore SYSLIB0014, SYSLIB0039
                 client.AddDefaultHeader("X-Api-Token", "tok1");
                 client.AddBearerAuthentication("bear");
 
