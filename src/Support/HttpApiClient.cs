@@ -16,9 +16,9 @@ namespace SOLNOTEC.Support
     public class HttpApiClient : IDisposable
     {
         private const int _defaultSeconds = 30;
-        private int _seconds = 30;
+        private int _seconds = _defaultSeconds;
 
-        private readonly char[] _leadTrailString = new char[] { '\n', '\r' };
+        private readonly char[] _trailingNewlines = new char[] { '\n', '\r' };
         private readonly JsonSerializerSettings _defaultSetting = new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore };
 
         public Action<string> onConsole;
@@ -495,7 +495,7 @@ namespace SOLNOTEC.Support
                     readTask.Wait();
 
                     // -- TrimEnd \n and \r from response
-                    string responseString = readTask.Result.TrimEnd(_leadTrailString);
+                    string responseString = readTask.Result.TrimEnd(_trailingNewlines);
                     // -- Remove CRLF
                     string handledString = RemoveCRLF ? responseString.Replace("\\r", string.Empty).Replace("\\n", string.Empty) : responseString;
 
@@ -540,7 +540,7 @@ namespace SOLNOTEC.Support
                 return false;
             }
 
-            if (BaseException(e))
+            if (IsNetworkException(e))
             {
                 if (keepGoing) return true;
                 onException?.Invoke("SOLNOTEC::HttpClient->ProcessRequest (Invalid Connection) " + name, e);
@@ -548,12 +548,12 @@ namespace SOLNOTEC.Support
                 return false;
             }
 
-            // GOT_OTHER_EXCEPTION
+            // Any other exception
             onException?.Invoke(name, e);
             return false;
         }
 
-        private static bool BaseException(Exception e)
+        private static bool IsNetworkException(Exception e)
         {
             for (Exception current = e; current != null; current = current.InnerException)
             {
@@ -591,7 +591,7 @@ namespace SOLNOTEC.Support
                     readTask.Wait();
 
                     // -- TrimEnd \n and \r from response
-                    string responseString = readTask.Result.TrimEnd(_leadTrailString);
+                    string responseString = readTask.Result.TrimEnd(_trailingNewlines);
                     // -- Remove CRLF
                     string handledString = RemoveCRLF ? responseString.Replace("\\r", string.Empty).Replace("\\n", string.Empty) : responseString;
 
@@ -688,11 +688,11 @@ namespace SOLNOTEC.Support
             bool tryAgain = true;
             while (retriesLeft > 0 & tryAgain)
             {
-                HttpContent StringContent = null;
+                HttpContent stringContent = null;
                 try
                 {
-                    StringContent = new StringContent(content, Encoding.UTF8, "text/json");
-                    HttpResponseMessage response = SendRequest(HttpMethod.Put, url, StringContent, null);
+                    stringContent = new StringContent(content, Encoding.UTF8, "text/json");
+                    HttpResponseMessage response = SendRequest(HttpMethod.Put, url, stringContent, null);
                     onConsole?.Invoke(string.Format("putNoResponseContent (retry:{0}) {1}", retriesLeft, response.RequestMessage.RequestUri.AbsoluteUri));
 
                     // Set the response
@@ -706,7 +706,7 @@ namespace SOLNOTEC.Support
                 }
                 finally
                 {
-                    StringContent?.Dispose();
+                    stringContent?.Dispose();
                 }
             }
         }
@@ -718,13 +718,13 @@ namespace SOLNOTEC.Support
             bool tryAgain = true;
             while (retriesLeft > 0 & tryAgain)
             {
-                HttpContent StringContent = null;
+                HttpContent content = null;
                 try
                 {
                     string json = JsonConvert.SerializeObject(body);
-                    StringContent = new StringContent(json, Encoding.UTF8, "application/json");
+                    content = new StringContent(json, Encoding.UTF8, "application/json");
                     onConsole?.Invoke("JSON Body: " + json + ";");
-                    HttpResponseMessage response = SendRequest(HttpMethod.Put, url, StringContent, null);
+                    HttpResponseMessage response = SendRequest(HttpMethod.Put, url, content, null);
                     onConsole?.Invoke(string.Format("putJSON (retry:{0}) {1}", retriesLeft, response.RequestMessage.RequestUri.AbsoluteUri));
 
                     // Set the response
@@ -738,7 +738,7 @@ namespace SOLNOTEC.Support
                 }
                 finally
                 {
-                    StringContent?.Dispose();
+                    content?.Dispose();
                 }
             }
         }
@@ -751,13 +751,13 @@ namespace SOLNOTEC.Support
             T responseObject = default(T);
             while (retriesLeft > 0 & tryAgain)
             {
-                HttpContent StringContent = null;
+                HttpContent content = null;
                 try
                 {
                     string json = JsonConvert.SerializeObject(body);
-                    StringContent = new StringContent(json, Encoding.UTF8, "application/json");
+                    content = new StringContent(json, Encoding.UTF8, "application/json");
                     onConsole?.Invoke("JSON Body: " + json + ";");
-                    HttpResponseMessage response = SendRequest(HttpMethod.Put, url, StringContent, null);
+                    HttpResponseMessage response = SendRequest(HttpMethod.Put, url, content, null);
                     onConsole?.Invoke(string.Format("putJSON (retry:{0}) {1}", retriesLeft, response.RequestMessage.RequestUri.AbsoluteUri));
 
                     // Set the response
@@ -768,7 +768,7 @@ namespace SOLNOTEC.Support
                     readTask.Wait();
 
                     // -- TrimEnd \n and \r from response
-                    string responseString = readTask.Result.TrimEnd(_leadTrailString);
+                    string responseString = readTask.Result.TrimEnd(_trailingNewlines);
                     // -- Remove CRLF
                     string handledString = RemoveCRLF ? responseString.Replace("\\r", string.Empty).Replace("\\n", string.Empty) : responseString;
 
@@ -796,7 +796,7 @@ namespace SOLNOTEC.Support
                 }
                 finally
                 {
-                    StringContent?.Dispose();
+                    content?.Dispose();
                 }
             }
             return responseObject;
@@ -815,13 +815,13 @@ namespace SOLNOTEC.Support
             T responseObject = default(T);
             while (retriesLeft > 0 & tryAgain)
             {
-                HttpContent StringContent = null;
+                HttpContent content = null;
                 try
                 {
                     string json = JsonConvert.SerializeObject(body);
-                    StringContent = new StringContent(json, Encoding.UTF8, "application/json");
+                    content = new StringContent(json, Encoding.UTF8, "application/json");
                     onConsole?.Invoke("JSON Body: " + json + ";");
-                    HttpResponseMessage response = SendRequest(new HttpMethod("PATCH"), url, StringContent, null);
+                    HttpResponseMessage response = SendRequest(new HttpMethod("PATCH"), url, content, null);
                     onConsole?.Invoke(string.Format("patchJSON (retry:{0}) {1}", retriesLeft, response.RequestMessage.RequestUri.AbsoluteUri));
 
                     // Set the response
@@ -832,7 +832,7 @@ namespace SOLNOTEC.Support
                     readTask.Wait();
 
                     // -- TrimEnd \n and \r from response
-                    string responseString = readTask.Result.TrimEnd(_leadTrailString);
+                    string responseString = readTask.Result.TrimEnd(_trailingNewlines);
                     // -- Remove CRLF
                     string handledString = RemoveCRLF ? responseString.Replace("\\r", string.Empty).Replace("\\n", string.Empty) : responseString;
 
@@ -860,7 +860,7 @@ namespace SOLNOTEC.Support
                 }
                 finally
                 {
-                    StringContent?.Dispose();
+                    content?.Dispose();
                 }
             }
             return responseObject;
@@ -892,7 +892,7 @@ namespace SOLNOTEC.Support
                     readTask.Wait();
 
                     // -- TrimEnd \n and \r from response 
-                    string handledString = readTask.Result.TrimEnd(_leadTrailString);
+                    string handledString = readTask.Result.TrimEnd(_trailingNewlines);
                     onConsole?.Invoke(string.Format("PostNoResponse Response\nHTTP Code={0}\n{1}", Response.StatusCode, handledString));
 
                     readTask.Dispose();
@@ -909,28 +909,26 @@ namespace SOLNOTEC.Support
         {
             onConsole?.Invoke(string.Format("PostNoResponseContent (retries:{0}) {1}", retries, url));
 
-            HttpContent Content;
+            HttpContent content;
 
             int retriesLeft = retries;
             bool tryAgain = true;
             while (retriesLeft > 0 & tryAgain)
             {
-                Content = null;
+                content = null;
                 try
                 {
                     if (body is Dictionary<string, string> bodyParameters)
                     {
-                        FormUrlEncodedContent formContent = new FormUrlEncodedContent(bodyParameters);
-                        Content = formContent;
+                        content = new FormUrlEncodedContent(bodyParameters);
                     }
                     else
                     {
-                        string bodyString = body.ToString();
-                        Content = new StringContent(bodyString, Encoding.UTF8, "text/json");
+                        content = new StringContent(body.ToString(), Encoding.UTF8, "text/json");
                         onConsole?.Invoke("JSON Body: " + body.ToString() + ";");
                     }
 
-                    HttpResponseMessage response = SendRequest(HttpMethod.Post, url, Content, null);
+                    HttpResponseMessage response = SendRequest(HttpMethod.Post, url, content, null);
                     onConsole?.Invoke(string.Format("PostNoResponseContent (retry:{0}) {1}", retriesLeft, response.RequestMessage.RequestUri.AbsoluteUri));
 
                     // Set the response
@@ -941,7 +939,7 @@ namespace SOLNOTEC.Support
                     readTask.Wait();
 
                     // -- TrimEnd \n and \r from response
-                    string handledString = readTask.Result.TrimEnd(_leadTrailString);
+                    string handledString = readTask.Result.TrimEnd(_trailingNewlines);
                     onConsole?.Invoke(string.Format("PostNoResponseContent Response\nHTTP Code={0}\n{1}", Response.StatusCode, handledString));
 
                     readTask.Dispose();
@@ -953,7 +951,7 @@ namespace SOLNOTEC.Support
                 }
                 finally
                 {
-                    Content?.Dispose();
+                    content?.Dispose();
                 }
             }
         }
@@ -962,14 +960,14 @@ namespace SOLNOTEC.Support
         {
             onConsole?.Invoke(string.Format("PostJSON (retries:{0}) {1}", retries, url));
 
-            HttpContent Content;
+            HttpContent content;
 
             int retriesLeft = retries;
             bool tryAgain = true;
             T data = default(T);
             while (retriesLeft > 0 & tryAgain)
             {
-                Content = null;
+                content = null;
                 try
                 {
                     if (cookiesEnabled && cookieContainer != null)
@@ -984,17 +982,16 @@ namespace SOLNOTEC.Support
 
                     if (body is Dictionary<string, string> bodyParameters)
                     {
-                        FormUrlEncodedContent formContent = new FormUrlEncodedContent(bodyParameters);
-                        Content = formContent;
+                        content = new FormUrlEncodedContent(bodyParameters);
                     }
                     else
                     {
                         string json = JsonConvert.SerializeObject(body);
-                        Content = new StringContent(json, Encoding.UTF8, "application/json");
+                        content = new StringContent(json, Encoding.UTF8, "application/json");
                         onConsole?.Invoke("JSON Body: " + json + ";");
                     }
 
-                    HttpResponseMessage response = SendRequest(HttpMethod.Post, url, Content, null);
+                    HttpResponseMessage response = SendRequest(HttpMethod.Post, url, content, null);
                     onConsole?.Invoke(string.Format("PostJSON (retry:{0}) {1}", retriesLeft, response.RequestMessage.RequestUri.AbsoluteUri));
 
                     // Set the response
@@ -1005,7 +1002,7 @@ namespace SOLNOTEC.Support
                     readTask.Wait();
 
                     // -- TrimEnd \n and \r from response
-                    string responseString = readTask.Result.TrimEnd(_leadTrailString);
+                    string responseString = readTask.Result.TrimEnd(_trailingNewlines);
                     // -- Remove CRLF
                     string handledString = RemoveCRLF ? responseString.Replace("\\r", string.Empty).Replace("\\n", string.Empty) : responseString;
 
@@ -1033,7 +1030,7 @@ namespace SOLNOTEC.Support
                 }
                 finally
                 {
-                    Content?.Dispose();
+                    content?.Dispose();
                 }
             }
             return data;
@@ -1043,13 +1040,13 @@ namespace SOLNOTEC.Support
         {
             onConsole?.Invoke(string.Format("PostBytes {0} ({1} bytes)", url, body != null ? body.Length : 0));
 
-            ByteArrayContent Content = null;
+            ByteArrayContent content = null;
             try
             {
-                Content = new ByteArrayContent(body ?? new byte[0]);
-                Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(mediaType);
+                content = new ByteArrayContent(body ?? new byte[0]);
+                content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(mediaType);
 
-                HttpResponseMessage response = SendRequest(HttpMethod.Post, url, Content, headers);
+                HttpResponseMessage response = SendRequest(HttpMethod.Post, url, content, headers);
                 onConsole?.Invoke("PostBytes Response: " + response.RequestMessage.RequestUri.AbsoluteUri + ";");
 
                 // Set the response
@@ -1071,7 +1068,7 @@ namespace SOLNOTEC.Support
             }
             finally
             {
-                Content?.Dispose();
+                content?.Dispose();
             }
             return null;
         }
@@ -1081,7 +1078,7 @@ namespace SOLNOTEC.Support
             byte[] data = postBytes(url, Encoding.UTF8.GetBytes(body ?? string.Empty), headers, mediaType);
             if (data == null) return string.Empty;
 
-            string responseString = Encoding.UTF8.GetString(data).TrimEnd(_leadTrailString);
+            string responseString = Encoding.UTF8.GetString(data).TrimEnd(_trailingNewlines);
             onConsole?.Invoke("PostString Response\n" + responseString + ";");
             return responseString;
         }
