@@ -3,7 +3,6 @@ using Crestron.SimplSharp;
 using Newtonsoft.Json;
 using Crestron.SimplSharp.CrestronIO;
 using SOLNOTEC.Support;
-using SOLNOTEC.Devices;
 
 
 namespace SOLNOTEC.Devices

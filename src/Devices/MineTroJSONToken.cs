@@ -2,7 +2,6 @@ using Crestron.SimplSharp;
 using Newtonsoft.Json;
 using Crestron.SimplSharp.CrestronIO;
 using SOLNOTEC.Support;
-using SOLNOTEC.Devices;
 
 
 namespace SOLNOTEC.Devices

@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SOLNOTEC.Devices;
 
 namespace SOLNOTEC.Devices
 {
@@ -39,11 +38,11 @@ namespace SOLNOTEC.Devices
         /// The ID doubles as the serial number, and the shower starts unavailable and off until the
         /// first ApplyState.
         /// </summary>
-        internal MineTroShower(string iD, string name)
+        internal MineTroShower(string id, string name)
         {
-            ID = iD;
-            SerialNumber = iD;
-            Name = string.IsNullOrEmpty(name) ? $"Shower {iD}" : name;
+            ID = id;
+            SerialNumber = id;
+            Name = string.IsNullOrEmpty(name) ? $"Shower {id}" : name;
             Manufacturer = "Belratia";
             Model = "USB-01-L";
             useFahrenheit = true;
@@ -54,7 +53,7 @@ namespace SOLNOTEC.Devices
 
         public override string ToString()
         {
-            return $"{SerialNumber} ({Name}): Mode:{mode.ToString()}, Current:{currentTemp}, Target:{targetTemp.value}, Preset:{activePreset}, PresetName:{activeName}, isAvailable:{isAvailable}";
+            return $"{SerialNumber} ({Name}): Mode:{mode}, Current:{currentTemp}, Target:{targetTemp.value}, Preset:{activePreset}, PresetName:{activeName}, isAvailable:{isAvailable}";
         }
 
         /// <summary>
@@ -162,9 +161,9 @@ namespace SOLNOTEC.Devices
         /// Only REPORT seen as OUT and PRESETS or SHOWER seen as IN are applied; anything else, or
         /// a parse failure, returns false.
         /// </summary>
-        internal bool HandleMessage(string Dir, string json)
+        internal bool HandleMessage(string direction, string json)
         {
-            onConsole?.Invoke($"MineTroShower.jsonIO({SerialNumber}): {Dir} {json}");
+            onConsole?.Invoke($"MineTroShower.jsonIO({SerialNumber}): {direction} {json}");
 
             try
             {
@@ -173,12 +172,12 @@ namespace SOLNOTEC.Devices
 
                 lock (showerLock)
                 {
-                    if (Dir == "OUT" && type == "REPORT")
-                        return wrtReport(JsonConvert.DeserializeObject<MineTroJSONReport>(json));
-                    if (Dir == "IN" && type == "PRESETS")
-                        return wrtPresets(JsonConvert.DeserializeObject<MineTroJSONPresets>(json));
-                    if (Dir == "IN" && type == "SHOWER")
-                        return wrtSettings(JsonConvert.DeserializeObject<MineTroJSONSettings>(json));
+                    if (direction == "OUT" && type == "REPORT")
+                        return applyReport(JsonConvert.DeserializeObject<MineTroJSONReport>(json));
+                    if (direction == "IN" && type == "PRESETS")
+                        return applyPresets(JsonConvert.DeserializeObject<MineTroJSONPresets>(json));
+                    if (direction == "IN" && type == "SHOWER")
+                        return applySettings(JsonConvert.DeserializeObject<MineTroJSONSettings>(json));
                 }
             }
             catch (Exception ex)
@@ -188,7 +187,7 @@ namespace SOLNOTEC.Devices
             return false;
         }
 
-        private bool wrtReport(MineTroJSONReport rt)
+        private bool applyReport(MineTroJSONReport rt)
         {
             var data = rt?.data;
             if (data == null) { return false; }
@@ -216,7 +215,7 @@ namespace SOLNOTEC.Devices
             return true;
         }
 
-        private bool wrtPresets(MineTroJSONPresets pr)
+        private bool applyPresets(MineTroJSONPresets pr)
         {
             if (pr?.data == null) { return false; }
 
@@ -225,7 +224,7 @@ namespace SOLNOTEC.Devices
             return true;
         }
 
-        private bool wrtSettings(MineTroJSONSettings st)
+        private bool applySettings(MineTroJSONSettings st)
         {
             var data = st?.data;
             if (data == null) { return false; }

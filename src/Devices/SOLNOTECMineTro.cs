@@ -92,10 +92,10 @@ namespace SOLNOTEC.Devices
             }
             lock (showerTimers)
             {
-                foreach (ShowerSession nextMessage in showerTimers.Values)
+                foreach (ShowerSession nextSession in showerTimers.Values)
                 {
-                    nextMessage.idleTimer?.Dispose();
-                    nextMessage.connectTimer?.Dispose();
+                    nextSession.idleTimer?.Dispose();
+                    nextSession.connectTimer?.Dispose();
                 }
                 showerTimers.Clear();
             }
@@ -132,7 +132,7 @@ namespace SOLNOTEC.Devices
                     shower = new MineTroShower(newShower.serial_number, newShower.name);
                     shower.onConsole = this.onConsole;
                     shower.onException = this.onException;
-                    shower.sendCallback = new Action<MineTroShower, string, Object>(showerRunningStatus);
+                    shower.sendCallback = showerRunningStatus;
                     Showers[newShower.serial_number] = shower;
                 }
             }
