@@ -53,7 +53,7 @@ namespace SOLNOTEC.Devices
         private string _message;
         private int? _code;
         public string message { get => _message; set => _message = value; }
-        // Some messages returned my Belratia's Pusher do not contain a code
+        // Some messages returned by Belratia's Pusher do not contain a code
         public int? code { get => _code; set => _code = value; }
     }
     /// <summary>

@@ -668,7 +668,7 @@ namespace SOLNOTEC.Support
                         // Only one pending reconnect exists; a repeat Close(true) restarts the
                         // one-second delay.
                         _reconnectTimer?.Dispose();
-                        _reconnectTimer = new SOLNOTECTimer(new SOLNOTECTimer.onElapsed(Reconnect), 1, false, false);
+                        _reconnectTimer = new SOLNOTECTimer(Reconnect, 1, false, false);
                     }
                 }
 

@@ -11,8 +11,8 @@ namespace SOLNOTEC.Support
 {
     public class FillInEntry
     {
-        private string keyValue;
-        private string valueValue;
+        private string _key;
+        private string _value;
 
         public FillInEntry()
         {
@@ -22,11 +22,11 @@ namespace SOLNOTEC.Support
         {
             get
             {
-                return keyValue;
+                return _key;
             }
             set
             {
-                keyValue = value;
+                _key = value;
             }
         }
 
@@ -34,11 +34,11 @@ namespace SOLNOTEC.Support
         {
             get
             {
-                return valueValue;
+                return _value;
             }
             set
             {
-                valueValue = value;
+                _value = value;
             }
         }
     }
@@ -56,8 +56,8 @@ namespace SOLNOTEC.Support
                 string appName = sender.GetName().Name;
                 // A paired name selects a separate file, e.g. app "Foo" paired "A" reads
                 // Foo~A.json.
-                string name = string.IsNullOrEmpty(paired) ? string.Empty : "~" + paired;
-                filePath = "/user/Data/ThirdParty/SOLNOTEC/extensions/" + appName + name + ".json";
+                string suffix = string.IsNullOrEmpty(paired) ? string.Empty : "~" + paired;
+                filePath = "/user/Data/ThirdParty/SOLNOTEC/extensions/" + appName + suffix + ".json";
 
                 if (!File.Exists(filePath))
                 {

@@ -30,9 +30,10 @@ namespace SOLNOTEC.Tests
     }
 
     /// <summary>
-    /// J9 run as a program runs it: the test assembly is the driver, a fresh temp folder the
-    /// processor's root. Only wrong keys are ever entered. The driver text SOLNOTEC.Tests.txt holds
-    /// "Version = 3.1" on its second line, so each entry name ends in that version.
+    /// The licence check run as a program runs it: the test assembly is the driver, a fresh temp
+    /// folder the processor's root. Only wrong keys are ever entered. The driver text
+    /// SOLNOTEC.Tests.txt holds "Version = 3.1" on its second line, so each entry name ends in that
+    /// version.
     /// </summary>
     [Collection("LicenseRoot")]
     public class LicenseKeyTests : IDisposable
